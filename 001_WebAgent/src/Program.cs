@@ -482,7 +482,7 @@ namespace WebAgent
             INinjectModule[] modules =
                 {
                     new AgentModule()
-                    , new SettingsModule()
+                    , new Modules.SettingsModule()
                     , new ManagersModule()
                 };
             return new StandardKernel(modules);

@@ -123,7 +123,7 @@ namespace WebAgent.Managers
                     SendGoodbye();
                     lock (_socketLock)
                     {
-                        _socket?.Dispose();
+                        ((IDisposable)_socket)?.Dispose();
                         _socket = null;
                     }
                     Connect();
@@ -149,7 +149,7 @@ namespace WebAgent.Managers
                     if (_socket != null && _socket.ReadyState == WebSocketSharp.WebSocketState.Open)
                     {
                         Log.Debug("Network went away. Closing socket.");
-                        _socket.Dispose();
+                        ((IDisposable)_socket).Dispose();
                         _socket = null;
                     }
                 }
@@ -250,7 +250,7 @@ namespace WebAgent.Managers
                     if (_socket != null)
                     {
                         Close();
-                        _socket.Dispose();
+                        ((IDisposable)_socket).Dispose();
                         _socket = null;
                     }
                 }
@@ -303,7 +303,7 @@ namespace WebAgent.Managers
                 // missing or not open, or after clearing it.
                 if (_socket != null && _socket.ReadyState != WebSocketSharp.WebSocketState.Open)
                 {
-                    _socket.Dispose();
+                    ((IDisposable)_socket).Dispose();
                     _socket = null;
                 }
                 Log.Debug("Connecting socket");
@@ -435,8 +435,8 @@ namespace WebAgent.Managers
 
         private async void OnSocketMessage(object sender, WebSocketSharp.MessageEventArgs messageEventArgs)
         {
-            Log.Debug(messageEventArgs.Type);
-            if (messageEventArgs.Type == WebSocketSharp.Opcode.Text)
+            Log.Debug(messageEventArgs.IsText ? "Text" : "Binary");
+            if (messageEventArgs.IsText)
             {
                 Log.Debug(messageEventArgs.Data);
                 Message message = null;
@@ -482,7 +482,7 @@ namespace WebAgent.Managers
                     }
                 }
             }
-            else if (messageEventArgs.Type == WebSocketSharp.Opcode.Binary)
+            else if (messageEventArgs.IsBinary)
             {
                 Log.Debug("Binary data received");
                 HandleBinaryMessage(messageEventArgs.RawData);

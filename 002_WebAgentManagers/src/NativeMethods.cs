@@ -38,7 +38,7 @@ namespace WebAgent.Managers
     [DllImport("user32.dll", CharSet = CharSet.Auto)]
     internal static extern IntPtr SendMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
 
-    [DllImport("kernel32.dll", CharSet=CharSet.Unicode)]
+    [DllImport("kernel32", CharSet=CharSet.Unicode)]
     internal static extern bool MoveFileEx(string lpExistingFileName, string lpNewFileName, MoveFileFlags dwFlags);
   }
 }

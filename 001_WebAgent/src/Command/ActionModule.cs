@@ -37,7 +37,7 @@ namespace WebAgent.Command
           }
           catch (HttpStatusException)
           {
-            root.DisplayMessage(Resources.FileUnavailableMessage);
+            root.DisplayMessage(Properties.Resources.FileUnavailableMessage);
             throw;
           }
           var filename = await GetFilename(dsn.Id);
@@ -61,7 +61,7 @@ namespace WebAgent.Command
         catch (HttpStatusException ex)
         {
           Log.Warn("HTTP error performing an action on a file", ex);
-          return new Response { StatusCode = ex.StatusCode };
+          return new Response { StatusCode = (HttpStatusCode)ex.StatusCode };
         }
         catch (Exception ex)
         {

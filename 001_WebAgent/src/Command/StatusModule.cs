@@ -95,7 +95,7 @@ namespace WebAgent.Command
                 Log.Warn("Exception processing Reach status", e);
                 // A failed Reach status aborts the whole request with 500, while a Fusion failure
                 // below is only logged and returns whatever Reach produced.
-                throw new HttpStatusException(HttpStatusCode.InternalServerError, statusUri);
+                throw new HttpStatusException(System.Net.HttpStatusCode.InternalServerError, statusUri);
             }
         }
 

@@ -1,5 +1,4 @@
 using log4net;
-using NativeMethods;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -34,7 +33,7 @@ namespace WebAgent.View
         {
             _authentication = authentication;
             InitializeComponent();
-            Icon = Resources.AppIcon;
+            Icon = Properties.Resources.AppIcon;
 
             _client = new WebClient();
             _client.DownloadProgressChanged += (sender, args) =>
@@ -109,7 +108,7 @@ namespace WebAgent.View
                 }
                 else
                 {
-                    MessageBox.Show(this, Resources.DownloadFailureMessage);
+                    MessageBox.Show(this, Properties.Resources.DownloadFailureMessage);
                 }
             }
             else
@@ -156,7 +155,7 @@ namespace WebAgent.View
                     // Sleep briefly before trying to set foreground
                     // Needed to give other process time to finish instantiating
                     System.Threading.Thread.Sleep(300);
-                    success = User32.SetForegroundWindow(process.MainWindowHandle);
+                    success = NativeMethods.User32.SetForegroundWindow(process.MainWindowHandle);
                     attempt++;
                 } while (!success && attempt < 4);
 

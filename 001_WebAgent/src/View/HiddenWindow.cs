@@ -64,7 +64,7 @@ namespace WebAgent.View
             };
             _connectionTimer.Elapsed += (sender, args) =>
             {
-                if (_connectionStatus.CurrentStatus == ConnectionStatus.NotConnected)
+                if (_connectionStatus.CurrentStatus == ConnectionStatus.Disconnected)
                 {
                     LaunchBrowser(null);
                 }
@@ -354,7 +354,7 @@ namespace WebAgent.View
                             }
                         }
                         break;
-                    case ConnectionStatus.NotConnected:
+                    case ConnectionStatus.Disconnected:
                         lock (_connectionLock)
                         {
                             _connected = false;
@@ -640,7 +640,7 @@ namespace WebAgent.View
         private readonly About _launchAboutWindow;
         private readonly IMetricsProvider _metrics;
 
-        private ConnectionStatus _currentStatus = ConnectionStatus.NotConnected;
+        private ConnectionStatus _currentStatus = ConnectionStatus.Disconnected;
 
         /// <summary>
         /// Flag denotes whether we have connected in this instance

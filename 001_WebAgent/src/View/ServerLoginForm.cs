@@ -39,7 +39,7 @@ namespace WebAgent.View
             _authenticationManager = authenticationManager;
 
             InitializeComponent();
-            Icon = Resources.AppIcon;
+            Icon = Properties.Resources.AppIcon;
 
             // Show browser by default
             _browser.Visible = true;

@@ -1,0 +1,7 @@
+namespace WebAgent.View
+{
+    internal interface IMainWindowLauncher
+    {
+        void Launch(string model, bool fromFusion);
+    }
+}

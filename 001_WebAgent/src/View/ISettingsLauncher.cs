@@ -1,0 +1,7 @@
+namespace WebAgent.View
+{
+    internal interface ISettingsLauncher
+    {
+        void Launch(string page);
+    }
+}
