@@ -104,11 +104,22 @@ namespace WebAgent.Managers
         }
 
         /// <summary>
-        /// A null ACL means no access. Exceptions from GetAccessControl reach the caller.
+        /// A null ACL means no access. Exceptions from GetAccessControl, other than the platform
+        /// having no ACLs, reach the caller.
         /// </summary>
         public static bool HasRight(this DirectoryInfo di, FileSystemRights rights)
         {
-            var acl = di.GetAccessControl();
+            DirectorySecurity acl;
+            try
+            {
+                acl = di.GetAccessControl();
+            }
+            catch (PlatformNotSupportedException)
+            {
+                // Where the platform keeps no ACLs (Mono), the file system's own permissions
+                // decide when the folder is read.
+                return true;
+            }
             if (acl == null)
                 return false;
 
@@ -117,7 +128,15 @@ namespace WebAgent.Managers
 
         public static bool HasRight(this FileInfo fi, FileSystemRights rights)
         {
-            var acl = fi.GetAccessControl();
+            FileSecurity acl;
+            try
+            {
+                acl = fi.GetAccessControl();
+            }
+            catch (PlatformNotSupportedException)
+            {
+                return true;
+            }
             if (acl == null)
                 return false;
 
