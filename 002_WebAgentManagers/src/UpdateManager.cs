@@ -122,9 +122,14 @@ namespace WebAgent.Managers
             
             try
             {
-                // Any exception returns null. Signature validation and the completion event happen
-                // only in OnDownloadComplete, not here.
+                // Any exception returns null, and so does an installer whose signature does not
+                // validate. The completion event happens only in OnDownloadComplete, not here.
                 _downloader.DownloadFile(info.Url, saveLocation);
+                if (!ValidateSignature(saveLocation))
+                {
+                    Log.Warn("Update file signature is not valid");
+                    return null;
+                }
             }
             catch (Exception ex)
             {
