@@ -166,8 +166,8 @@ namespace WebAgent.Managers
     {
       try
       {
-        SendDeleteMessage(renamedEventArgs.OldFullPath);
-        SendItemMessage(renamedEventArgs.FullPath);
+        SendDeleteMessage(EventPath(renamedEventArgs.OldName, renamedEventArgs.OldFullPath));
+        SendItemMessage(EventPath(renamedEventArgs.Name, renamedEventArgs.FullPath));
       }
       catch (Exception e)
       {
@@ -179,7 +179,7 @@ namespace WebAgent.Managers
     {
       try
       {
-        SendDeleteMessage(fileSystemEventArgs.FullPath);
+        SendDeleteMessage(EventPath(fileSystemEventArgs.Name, fileSystemEventArgs.FullPath));
       }
       catch (Exception e)
       {
@@ -191,7 +191,7 @@ namespace WebAgent.Managers
     {
       try
       {
-        SendItemMessage(fileSystemEventArgs.FullPath);
+        SendItemMessage(EventPath(fileSystemEventArgs.Name, fileSystemEventArgs.FullPath));
       }
       catch (Exception e)
       {
@@ -203,12 +203,20 @@ namespace WebAgent.Managers
     {
       try
       {
-        SendItemMessage(fileSystemEventArgs.FullPath);
+        SendItemMessage(EventPath(fileSystemEventArgs.Name, fileSystemEventArgs.FullPath));
       }
       catch (Exception e)
       {
         Log.Warn("Error collecting data for created file", e);
       }
+    }
+
+    /// <summary>
+    /// Mono's polling watcher names the file by its full path, which FullPath then repeats.
+    /// </summary>
+    private static string EventPath(string name, string fullPath)
+    {
+      return Path.IsPathRooted(name) ? name : fullPath;
     }
 
     /// <summary>

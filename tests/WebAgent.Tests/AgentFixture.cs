@@ -48,18 +48,28 @@ namespace WebAgent.Tests
             Kernel.Get<ConnectionManager>().Initialize();
 
             var ready = new ManualResetEventSlim();
+            Exception failure = null;
             _uiThread = new Thread(() =>
             {
-                Kernel.Get<ICommandHandler>().Start();
-                Window = Kernel.Get<HiddenWindow>();
-                Window.SuppressBrowser = true;
-                Window.Load += (sender, args) => ready.Set();
-                Application.Run(Window);
+                try
+                {
+                    Kernel.Get<ICommandHandler>().Start();
+                    Window = Kernel.Get<HiddenWindow>();
+                    Window.SuppressBrowser = true;
+                    Window.Load += (sender, args) => ready.Set();
+                    Application.Run(Window);
+                }
+                catch (Exception ex)
+                {
+                    failure = ex;
+                    ready.Set();
+                }
             });
             _uiThread.SetApartmentState(ApartmentState.STA);
             _uiThread.IsBackground = true;
             _uiThread.Start();
             Assert.True(ready.Wait(Timeout), "the tray window did not load");
+            Assert.Null(failure);
             Assert.True(Server.WaitForAgent(Timeout), "the agent did not connect");
         }
 
