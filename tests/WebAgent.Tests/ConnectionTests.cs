@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Xunit;
 
 namespace WebAgent.Tests
@@ -23,6 +24,29 @@ namespace WebAgent.Tests
             Assert.NotNull(_agent.Server.WaitForReceived("wa.shares", AgentFixture.Timeout));
             Assert.NotNull(_agent.Server.WaitForReceived("wa.capabilities", AgentFixture.Timeout));
             Assert.NotNull(_agent.Server.WaitForReceived("wa.device", AgentFixture.Timeout));
+        }
+
+        [Fact]
+        public void TheHelloAndDeviceMessagesDescribeTheComputerFromItsFirmwareData()
+        {
+            var dmi = Directory.CreateDirectory(Path.Combine(_agent.Root, "dmi")).FullName;
+            File.WriteAllText(Path.Combine(dmi, "product_name"), "Model 7\n");
+            File.WriteAllText(Path.Combine(dmi, "product_serial"), "SN-42\n");
+            File.WriteAllText(Path.Combine(dmi, "chassis_type"), "10\n");
+            Environment.SetEnvironmentVariable("WEBAGENT_DMI_DIR", dmi);
+            try
+            {
+                _agent.Server.ClearReceived();
+                Assert.True(_agent.Server.Close(4401));
+                var device = _agent.Server.WaitForReceived("wa.device", AgentFixture.Timeout);
+                Assert.Equal("Model 7", (string)device["data"]["modelNumber"]);
+                Assert.Equal("SN-42", (string)device["data"]["serialNumber"]);
+                Assert.Equal("laptop", (string)_agent.Server.WaitForReceived("wa.hello", AgentFixture.Timeout)["data"]["systemType"]);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("WEBAGENT_DMI_DIR", null);
+            }
         }
     }
 }
