@@ -143,6 +143,19 @@ namespace WebAgent.Tests
             return Ui(() => Application.OpenForms.OfType<T>().ToArray());
         }
 
+        /// <summary>
+        /// A file of the repository, for literals that the code matches.
+        /// </summary>
+        public static string Source(string path)
+        {
+            var folder = new DirectoryInfo(Path.GetDirectoryName(typeof(AgentFixture).Assembly.Location));
+            while (!File.Exists(Path.Combine(folder.FullName, "WebAgent.sln")))
+            {
+                folder = folder.Parent;
+            }
+            return File.ReadAllText(Path.Combine(folder.FullName, path));
+        }
+
         public static void WaitUntil(Func<bool> condition, string what)
         {
             var end = DateTime.UtcNow + Timeout;

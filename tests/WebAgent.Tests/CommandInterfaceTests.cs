@@ -63,18 +63,18 @@ namespace WebAgent.Tests
         public void SettingsOpensTheSettingsWindowAtThePage()
         {
             Assert.Equal(HttpStatusCode.OK, Get("settings/{token}/Manage_folders").StatusCode);
-            var window = WaitForWindow<SettingsWindow>();
-            WaitForPage(window, "\"openTo\":\"Manage_folders\"");
-            _agent.Ui(() => window.Close());
+            var page = Tray.WaitForPage<SettingsWindow>(_agent, url => url.Contains("\"openTo\":\"Manage_folders\""), "Manage_folders");
+            Assert.StartsWith(_agent.Server.BaseAddress.ToString(), page);
+            Tray.CloseAll<SettingsWindow>(_agent);
         }
 
         [Fact]
         public void ResultsOpensTheMainWindowAtTheQuerysResults()
         {
             Assert.Equal(HttpStatusCode.OK, Post("results/{token}", new JObject { ["query"] = "holiday photos" }).StatusCode);
-            var window = WaitForWindow<MainWindow>();
-            WaitForPage(window, "{\"type\":\"RESULTS\",\"query\":\"holiday photos\"}");
-            _agent.Ui(() => window.Hide());
+            var page = Tray.WaitForPage<MainWindow>(_agent, url => url.Contains("{\"type\":\"RESULTS\",\"query\":\"holiday photos\"}"), "the results");
+            Assert.StartsWith(_agent.Server.BaseAddress.ToString(), page);
+            Tray.CloseAll<MainWindow>(_agent);
         }
 
         [Fact]
@@ -137,22 +137,9 @@ namespace WebAgent.Tests
             Assert.False(File.Exists(Path.Combine(CacheFolder(), "..", name)));
         }
 
-        /// <summary>
-        /// A file of the repository, for literals that the code matches.
-        /// </summary>
-        internal static string Source(string path)
-        {
-            var folder = Path.GetDirectoryName(typeof(CommandInterfaceTests).Assembly.Location);
-            while (!Directory.Exists(Path.Combine(folder, "001_WebAgent")))
-            {
-                folder = Path.GetDirectoryName(folder);
-            }
-            return File.ReadAllText(Path.Combine(folder, path));
-        }
-
         private static string CacheFolder()
         {
-            var folder = Regex.Match(Source("001_WebAgent/src/Command/ThumbnailModule.cs"), "@\"([^\"]*cache)\"").Groups[1].Value;
+            var folder = Regex.Match(AgentFixture.Source("001_WebAgent/src/Command/ThumbnailModule.cs"), "@\"([^\"]*cache)\"").Groups[1].Value;
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), folder);
         }
 
@@ -166,7 +153,7 @@ namespace WebAgent.Tests
         /// </summary>
         private Uri Address(string route)
         {
-            var key = Regex.Match(Source("001_WebAgent/src/Command/RestCommandHandler.cs"), "CreateSubKey\\(\"([^\"]+)\"\\)").Groups[1].Value;
+            var key = Regex.Match(AgentFixture.Source("001_WebAgent/src/Command/RestCommandHandler.cs"), "CreateSubKey\\(\"([^\"]+)\"\\)").Groups[1].Value;
             using (var registry = Registry.CurrentUser.OpenSubKey(Regex.Unescape(key)))
             {
                 return new Uri("http://localhost:" + registry.GetValue("CommandPort") + "/agent/" + route.Replace("{token}", _agent.Token));
@@ -188,23 +175,6 @@ namespace WebAgent.Tests
             var response = Get("status/{token}" + provider);
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             return (JArray)JObject.Parse(response.Content.ReadAsStringAsync().Result)["Data"];
-        }
-
-        private T WaitForWindow<T>() where T : Form
-        {
-            T window = null;
-            AgentFixture.WaitUntil(() => (window = _agent.Ui(() => Application.OpenForms.OfType<T>().FirstOrDefault(form => form.Visible))) != null, typeof(T).Name + " shows");
-            return window;
-        }
-
-        /// <summary>
-        /// Waits until the window's browser is at the server's page with the startup data.
-        /// </summary>
-        private void WaitForPage(Form window, string startupData)
-        {
-            Func<Uri> url = () => _agent.Ui(() => window.Controls.OfType<WebBrowser>().Single().Url);
-            AgentFixture.WaitUntil(() => url() != null && Uri.UnescapeDataString(url().Query).Contains(startupData), "the page is opened");
-            Assert.Equal(_agent.Server.BaseAddress.Authority, url().Authority);
         }
     }
 }

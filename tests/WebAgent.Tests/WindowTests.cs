@@ -147,7 +147,7 @@ namespace WebAgent.Tests
             _options.InstallerPath = installer;
 
             // The entry's name is the one VersionInformation matches, read from its source.
-            var source = File.ReadAllText(Path.Combine(RepositoryRoot, "003_WebAgentSettings", "src", "VersionInformation.cs"));
+            var source = AgentFixture.Source("003_WebAgentSettings/src/VersionInformation.cs");
             using (var key = Registry.LocalMachine.CreateSubKey(Uninstall))
             {
                 key.SetValue("DisplayName", Regex.Match(source, "displayName\\.Equals\\(\"([^\"]+)\"").Groups[1].Value);
@@ -164,19 +164,6 @@ namespace WebAgent.Tests
         public bool Ran
         {
             get { return File.Exists(_ran); }
-        }
-
-        public static string RepositoryRoot
-        {
-            get
-            {
-                var folder = new DirectoryInfo(Path.GetDirectoryName(typeof(OfferedUpdate).Assembly.Location));
-                while (!File.Exists(Path.Combine(folder.FullName, "WebAgent.sln")))
-                {
-                    folder = folder.Parent;
-                }
-                return folder.FullName;
-            }
         }
 
         public void Dispose()
