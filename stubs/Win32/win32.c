@@ -5,8 +5,8 @@
  *
  * - There is no window to find or to message: FindWindow returns NULL, SendMessage 0.
  * - SetForegroundWindow, RegisterApplicationRestart and InternetSetOption succeed.
- * - MoveFileEx with MOVEFILE_DELAY_UNTIL_REBOOT succeeds (nothing is scheduled here); without
- *   it the file is renamed.
+ * - MoveFileEx with MOVEFILE_DELAY_UNTIL_REBOOT succeeds (nothing is scheduled here); the agent
+ *   moves files with no other flags.
  * - WinVerifyTrust never trusts: TRUST_E_NOSIGNATURE.
  * - CredWriteW/CredReadW/CredDeleteW/CredFree keep one file per target under
  *   $XDG_DATA_HOME/WebAgent/credentials (default ~/.local/share/WebAgent/credentials), named by
@@ -38,13 +38,12 @@ typedef uint16_t WCHAR16;
 #define TRUE 1
 #define FALSE 0
 
+#define ERROR_NOT_SUPPORTED 50
 #define ERROR_INVALID_PARAMETER 87
-#define ERROR_ALREADY_EXISTS 183
 #define ERROR_INVALID_FLAGS 1004
 #define ERROR_NOT_FOUND 1168
 #define ERROR_NO_SUCH_LOGON_SESSION 1312
 
-#define MOVEFILE_REPLACE_EXISTING 0x1
 #define MOVEFILE_DELAY_UNTIL_REBOOT 0x4
 
 #define CRED_PRESERVE_CREDENTIAL_BLOB 0x1
@@ -222,50 +221,34 @@ EXPORT int32_t RegisterApplicationRestart(const WCHAR16 *commandLine, DWORD flag
     return 0; /* S_OK */
 }
 
-static BOOL MoveFileUtf8(const char *existing, const char *newName, DWORD flags)
+/* The agent only schedules deletions at reboot, and nothing restarts into them here. */
+static BOOL MoveFileDelayed(DWORD flags)
 {
-    struct stat st;
-
-    if (existing == NULL)
-    {
-        errno = ERROR_INVALID_PARAMETER;
-        return FALSE;
-    }
     if (flags & MOVEFILE_DELAY_UNTIL_REBOOT)
-        return TRUE; /* Nothing restarts into a pending rename here. */
-    if (newName == NULL)
-    {
-        errno = ERROR_INVALID_PARAMETER;
-        return FALSE;
-    }
-    if (!(flags & MOVEFILE_REPLACE_EXISTING) && lstat(newName, &st) == 0)
-    {
-        errno = ERROR_ALREADY_EXISTS;
-        return FALSE;
-    }
-    /* errno keeps the rename error; ENOENT (2) and EACCES (13) happen to match Windows. */
-    return rename(existing, newName) == 0 ? TRUE : FALSE;
+        return TRUE;
+    errno = ERROR_NOT_SUPPORTED;
+    return FALSE;
 }
 
 EXPORT BOOL MoveFileExW(const WCHAR16 *existing, const WCHAR16 *newName, DWORD flags)
 {
-    char *existing8 = existing != NULL ? Utf16ToUtf8(existing, 0) : NULL;
-    char *new8 = newName != NULL ? Utf16ToUtf8(newName, 0) : NULL;
-    BOOL result = MoveFileUtf8(existing8, new8, flags);
-
-    free(existing8);
-    free(new8);
-    return result;
+    (void)existing;
+    (void)newName;
+    return MoveFileDelayed(flags);
 }
 
 EXPORT BOOL MoveFileExA(const char *existing, const char *newName, DWORD flags)
 {
-    return MoveFileUtf8(existing, newName, flags);
+    (void)existing;
+    (void)newName;
+    return MoveFileDelayed(flags);
 }
 
 EXPORT BOOL MoveFileEx(const char *existing, const char *newName, DWORD flags)
 {
-    return MoveFileUtf8(existing, newName, flags);
+    (void)existing;
+    (void)newName;
+    return MoveFileDelayed(flags);
 }
 
 /* ---- advapi32 credential store ---- */
