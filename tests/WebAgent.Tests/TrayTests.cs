@@ -89,6 +89,7 @@ namespace WebAgent.Tests
             var window = Tray.Open(_agent, _agent.Kernel.Get<IFusionUtilities>());
             _agent.Ui(() => Tray.Item(window, "_quitReachToolStripMenuItem").PerformClick());
             AgentFixture.WaitUntil(() => _agent.Ui(() => window.IsDisposed), "the tray window closes");
+            Assert.False(_agent.Ui(() => Tray.Field<NotifyIcon>(window, "_notifyIcon").Visible));
         }
 
         [Fact]

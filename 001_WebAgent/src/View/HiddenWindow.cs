@@ -176,6 +176,7 @@ namespace WebAgent.View
         protected override void OnClosed(EventArgs e)
         {
             _shutdownThread.Abort();
+            _notifyIcon.Visible = false;
             base.OnClosed(e);
         }
 
