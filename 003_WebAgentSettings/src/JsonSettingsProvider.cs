@@ -63,8 +63,9 @@ namespace WebAgent.Settings
             }
 
             // After a successful migration this file now exists, so migrated settings are loaded
-            // back through the normal path below.
-            if (File.Exists(_settingsPath))
+            // back through the normal path below; a backup alone, left by a save that stopped
+            // before the new file was written, is loaded the same way.
+            if (File.Exists(_settingsPath) || File.Exists(_backupPath))
             {
                 // TryLoadSettings overwrites _settings even when it fails, so every failure path
                 // must assign _settings before the constructor continues.
@@ -246,10 +247,11 @@ namespace WebAgent.Settings
                     //Save device id value to registry
                     using (var registryKey = Registry.CurrentUser.CreateSubKey(SettingsRegistryKey))
                     {
-                        if (registryKey != null)
+                        if (registryKey != null && _settings.DeviceId != Guid.Empty)
                         {
                             // Mirrors the id to the registry on every save, keeping
-                            // GenerateDeviceId's lookup in step with the file.
+                            // GenerateDeviceId's lookup in step with the file; an empty id is
+                            // not mirrored, or GenerateDeviceId would read it back.
                             registryKey.SetValue(DeviceIdRegistryValue, _settings.DeviceId);
                         }
                     }

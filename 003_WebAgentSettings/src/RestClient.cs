@@ -107,8 +107,10 @@ namespace WebAgent.Settings
                 // status. That status is passed on, with no stream or content type.
                 if (webException.Response != null)
                 {
-                    var webResponse = (HttpWebResponse)webException.Response;
-                    return new StreamRestResponse(webResponse.StatusCode, null, null);
+                    using (var webResponse = (HttpWebResponse)webException.Response)
+                    {
+                        return new StreamRestResponse(webResponse.StatusCode, null, null);
+                    }
                 }
            
                 return new StreamRestResponse(HttpStatusCode.InternalServerError, null, null);
@@ -243,6 +245,7 @@ namespace WebAgent.Settings
                     // The error body is not kept in the response, so callers only see the status
                     // code.
                     response = new RestResponse(webResponse.StatusCode);
+                    webResponse.Close();
                 }
                 else
                 {                    
@@ -287,8 +290,10 @@ namespace WebAgent.Settings
 
                 if (webException.Response != null)
                 {
-                    var webResponse = (HttpWebResponse)webException.Response;
-                    return new StreamRestResponse(webResponse.StatusCode, null, null);
+                    using (var webResponse = (HttpWebResponse)webException.Response)
+                    {
+                        return new StreamRestResponse(webResponse.StatusCode, null, null);
+                    }
                 }
 
                 return new StreamRestResponse(HttpStatusCode.InternalServerError, null, null);
@@ -357,16 +362,25 @@ namespace WebAgent.Settings
                     {
                         try
                         {
-                            var response = (HttpWebResponse)((HttpWebRequest)iar.AsyncState).EndGetResponse(iar);
-                            responseAction(response);
+                            using (var response = (HttpWebResponse)((HttpWebRequest)iar.AsyncState).EndGetResponse(iar))
+                            {
+                                responseAction(response);
+                            }
                         }
                         catch (WebException webException)
                         {
                             Log.Warn("WebException", webException);
-                            // Only WebException is caught inside the response callback. Any other
-                            // exception thrown there, including one from responseAction, escapes
-                            // onto the thread pool.
-                            responseAction(webException.Response as HttpWebResponse);
+                            using (var response = webException.Response as HttpWebResponse)
+                            {
+                                responseAction(response);
+                            }
+                        }
+                        catch (Exception e)
+                        {
+                            // Any other exception, such as one reading the body or one from
+                            // responseAction, is only logged, so it does not end the process on
+                            // the thread pool; the caller's callback is not invoked then.
+                            Log.Error("Exception in response callback in RequestWithCallback", e);
                         }
                     }), request);
                 };
@@ -429,7 +443,10 @@ namespace WebAgent.Settings
                 // status code. The body stays empty because only OK bodies are read.
                 if (webException.Response != null)
                 {
-                    return RestClient.ParseResponse(webException.Response);
+                    using (var response = webException.Response)
+                    {
+                        return RestClient.ParseResponse(response);
+                    }
                 }
 
                 Log.Warn("WebException had no response");
@@ -463,7 +480,10 @@ namespace WebAgent.Settings
 
                     if (webException.Response != null)
                     {
-                        return RestClient.ParseResponse(webException.Response);
+                        using (var response = webException.Response)
+                        {
+                            return RestClient.ParseResponse(response);
+                        }
                     }
 
                     Log.Warn("WebException had no response");
@@ -528,7 +548,10 @@ namespace WebAgent.Settings
 
                 if (webException.Response != null)
                 {
-                    return RestClient.ParseResponse(webException.Response);
+                    using (var response = webException.Response)
+                    {
+                        return RestClient.ParseResponse(response);
+                    }
                 }
 
                 Log.Warn("WebException had no response");
@@ -625,7 +648,10 @@ namespace WebAgent.Settings
                 Log.Warn("WebException", webException);
                 if (webException.Response != null)
                 {
-                    return RestClient.ParseResponse(webException.Response);
+                    using (var response = webException.Response)
+                    {
+                        return RestClient.ParseResponse(response);
+                    }
                 }
 
                 Log.Warn("WebException had no response");

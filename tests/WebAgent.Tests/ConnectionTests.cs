@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
+using Microsoft.Win32;
+using WebAgent.Settings;
 using Xunit;
 
 namespace WebAgent.Tests
@@ -24,6 +27,38 @@ namespace WebAgent.Tests
             Assert.NotNull(_agent.Server.WaitForReceived("wa.shares", AgentFixture.Timeout));
             Assert.NotNull(_agent.Server.WaitForReceived("wa.capabilities", AgentFixture.Timeout));
             Assert.NotNull(_agent.Server.WaitForReceived("wa.device", AgentFixture.Timeout));
+        }
+
+        [Fact]
+        public void ADeviceIdMissingFromTheSettingsIsMadeEvenWhenTheyAreSavedBeforeItIsRead()
+        {
+            var data = Path.Combine(_agent.Root, "settings-data");
+            var folder = Directory.CreateDirectory(Path.Combine(data, "WebAgent", "WebAgent")).FullName;
+            File.WriteAllText(Path.Combine(folder, "settings.json"), "{\"SharedFolders\":[]}");
+            var keyName = Regex.Match(AgentFixture.Source("003_WebAgentSettings/src/JsonSettingsProvider.cs"), "SettingsRegistryKey = @\"([^\"]*)\"").Groups[1].Value;
+            var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            // Mono's registry keys share one handle per key, which the settings' own key closes:
+            // each use here opens its own.
+            object stored;
+            using (var key = Registry.CurrentUser.CreateSubKey(keyName))
+            {
+                stored = key.GetValue("DeviceId");
+            }
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            try
+            {
+                var settings = new JsonSettingsProvider();
+                settings.ServerAddress = _agent.Server.BaseAddress.ToString();
+                Assert.NotEqual(Guid.Empty, settings.DeviceId);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+                using (var key = Registry.CurrentUser.CreateSubKey(keyName))
+                {
+                    key.SetValue("DeviceId", stored);
+                }
+            }
         }
 
         [Fact]
