@@ -34,7 +34,7 @@ namespace WebAgent
         /// </summary>
         internal struct CopyDataStruct
         {
-            public uint dwData;
+            public IntPtr dwData;
             public int cbData;
             public IntPtr lpData;
         }

@@ -405,7 +405,7 @@ namespace WebAgent
                 NativeMethods.CopyDataStruct cds;
                 // dwData 1 lets the receiving window tell this model payload apart from other
                 // WM_COPYDATA messages.
-                cds.dwData = 1;
+                cds.dwData = (IntPtr)1;
                 // WM_COPYDATA byte count: UTF-16 uses two bytes per char plus the terminating
                 // null, so a 5-char model gives (5 + 1) * 2 = 12 bytes.
                 cds.cbData = (model.Length + 1) * 2;

@@ -161,12 +161,13 @@ namespace WebAgent.Managers
             if (transferring)
             {
                 // The Progress callback runs on the context captured at construction, so on a
-                // thread-pool context increments and decrements can interleave.
-                _transferCount++;
+                // thread-pool context increments and decrements can interleave; Interlocked keeps
+                // each one whole.
+                Interlocked.Increment(ref _transferCount);
             }
             else
             {
-                _transferCount--;
+                Interlocked.Decrement(ref _transferCount);
             }
             Log.DebugFormat("Transfers in progress: {0}", _transferCount);
         }
@@ -256,6 +257,7 @@ namespace WebAgent.Managers
                 }
                 _helloTimer.Dispose();
                 _pingTimer.Dispose();
+                _connectWatchdog.Dispose();
                 NetworkChange.NetworkAvailabilityChanged -= OnNetworkAvailabilityChanged;
             }
         }
@@ -499,10 +501,15 @@ namespace WebAgent.Managers
                 // Dictionary.Add throws on a duplicate id while the first handler is still
                 // running; that lands in the general catch and produces an UnexpectedError reply.
                 _cancellationSources.Add(message.MessageId, source);
-                responses = await handler.HandleAsync(message, this, _progress, source.Token);
-                // The source is removed only on success; if the handler throws, its entry stays in
-                // the map, and OnSocketClose will cancel it again later.
-                _cancellationSources.Remove(message.MessageId);
+                try
+                {
+                    responses = await handler.HandleAsync(message, this, _progress, source.Token);
+                }
+                finally
+                {
+                    // Removed whether the handler returns or throws, so the id can be used again.
+                    _cancellationSources.Remove(message.MessageId);
+                }
             }
             catch (IndexOutOfRangeException)
             {

@@ -144,8 +144,8 @@ namespace WebAgent.Managers
         }
 
         /// <summary>
-        /// Inherited and explicit rules both count. One matching Deny overrides any number of
-        /// matching Allows.
+        /// Inherited and explicit rules both count, for the current user and its groups only. One
+        /// matching Deny overrides any number of matching Allows.
         /// </summary>
         private static bool IsAccessAllowed(FileSystemSecurity acl, FileSystemRights rights)
         {
@@ -153,17 +153,24 @@ namespace WebAgent.Managers
             var deny = false;
 
             var rules = acl.GetAccessRules(true, true, typeof(SecurityIdentifier));
-            foreach (FileSystemAccessRule rule in rules)
+            using (var identity = WindowsIdentity.GetCurrent())
             {
-                // A rule counts only if it grants every requested bit. Read also includes
-                // attribute and permission bits, so a rule granting only ReadData is skipped.
-                if ((rights & rule.FileSystemRights) != rights)
-                    continue;
+                foreach (FileSystemAccessRule rule in rules)
+                {
+                    // Rules for other accounts and groups say nothing about this process.
+                    if (!rule.IdentityReference.Equals(identity.User) && !identity.Groups.Contains(rule.IdentityReference))
+                        continue;
 
-                if (rule.AccessControlType == AccessControlType.Allow)
-                    allow = true;
-                else if (rule.AccessControlType == AccessControlType.Deny)
-                    deny = true;
+                    // A rule counts only if it grants every requested bit. Read also includes
+                    // attribute and permission bits, so a rule granting only ReadData is skipped.
+                    if ((rights & rule.FileSystemRights) != rights)
+                        continue;
+
+                    if (rule.AccessControlType == AccessControlType.Allow)
+                        allow = true;
+                    else if (rule.AccessControlType == AccessControlType.Deny)
+                        deny = true;
+                }
             }
 
             return allow && !deny;

@@ -27,7 +27,7 @@ namespace WebAgent.Managers
     /// </summary>
     internal struct CopyDataStruct
     {
-      public uint dwData;
+      public IntPtr dwData;
       public int cbData;
       public IntPtr lpData;
     }

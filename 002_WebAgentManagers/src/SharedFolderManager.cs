@@ -261,10 +261,10 @@ namespace WebAgent.Managers
     }
 
     /// <summary>
-    /// True only if the file is shown and each parent folder up to, but not including, the root is
-    /// shown too.
+    /// True only if the file is shown and each parent folder up to its shared folder, and not above
+    /// it or at the root, is shown too.
     /// </summary>
-    private static bool ShouldShow(string path)
+    private bool ShouldShow(string path)
     {
       try
       {
@@ -278,7 +278,7 @@ namespace WebAgent.Managers
             exclude = FileUtilities.ShouldShowDirectory(directory);
             if (directory != null)
             {
-              directory = directory.Parent;
+              directory = _sharedFolders.ContainsPath(directory.FullName) ? null : directory.Parent;
             }
           } while (exclude && (directory != null && directory.Parent != null)); // Don't go above the shared directory level
           // Despite its name, exclude is true when every checked directory is shown.
@@ -356,6 +356,7 @@ namespace WebAgent.Managers
     {
       if (disposing)
       {
+        _settings.PropertyChanged -= OnPropertyChanged;
         foreach (var watcher in _watchers.Values)
         {
           watcher.Dispose();

@@ -143,6 +143,7 @@ namespace WebAgent.Managers
                                 // ends on the first non-zero read.
                                 result = instance.MainWindowHandle;
                             }
+                            instance.Dispose();
                         }
                     }
                 }

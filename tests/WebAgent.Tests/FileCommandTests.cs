@@ -246,6 +246,15 @@ namespace WebAgent.Tests
             Assert.Equal("unsupported-operation", _agent.Send("wa.copy", _agent.Operation(sub, file)).Outcome());
             Assert.Equal("file-exists", _agent.SendAt("wa.create", sub).Outcome());
             Assert.Equal("unsupported-operation", _agent.SendAt("wa.open", ShareCommands.Write(dir, "run.exe", "x")).Outcome());
+            Assert.Equal("unsupported-operation", _agent.SendAt("wa.open", ShareCommands.Write(dir, "page.hta", "x")).Outcome());
+
+            Assert.Equal("file-exists", _agent.Send("wa.copy", _agent.Operation(sub, Path.Combine(sub, "into"))).Outcome());
+            Assert.False(Directory.Exists(Path.Combine(sub, "into")));
+
+            var archive = ShareCommands.Write(dir, "old.zip", "kept");
+            var zip = new JObject { ["files"] = new JArray(_agent.At(file)), ["destination"] = _agent.At(archive) };
+            Assert.Equal("access-denied", _agent.Send("wa.zip", zip).Outcome());
+            Assert.Equal("kept", File.ReadAllText(archive));
         }
     }
 }

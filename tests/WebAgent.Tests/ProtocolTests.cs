@@ -1,6 +1,8 @@
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using Ninject;
+using WebAgent.Settings;
 using Xunit;
 
 namespace WebAgent.Tests
@@ -37,6 +39,27 @@ namespace WebAgent.Tests
             Assert.NotNull(WaitForUpdate("wa.item", location, "5"));
             File.Delete(file);
             Assert.NotNull(WaitForUpdate("wa.itemdelete", location, null));
+        }
+
+        [Fact]
+        public void TheWatcherReportsTheFilesOfAShareBelowAHiddenFolder()
+        {
+            var settings = _agent.Kernel.Get<ISettingsProvider>();
+            var shares = settings.SharedFolders.Copy();
+            var share = new SharedFolder(Directory.CreateDirectory(Path.Combine(_agent.Root, ".hidden", "share")).FullName);
+            var newShares = shares.Copy();
+            newShares.Add(share);
+            try
+            {
+                settings.SharedFolders = newShares;
+                File.WriteAllText(Path.Combine(share.Path, "h.txt"), "four");
+                Assert.NotNull(_agent.Server.WaitForReceived(m => (string)m["type"] == "wa.item"
+                    && (string)m["data"]["location"]["share"] == share.Guid.ToString() && (string)m["data"]["location"]["location"] == "/h.txt", AgentFixture.Timeout));
+            }
+            finally
+            {
+                settings.SharedFolders = shares;
+            }
         }
 
         [Fact]

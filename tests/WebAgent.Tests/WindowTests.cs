@@ -48,7 +48,7 @@ namespace WebAgent.Tests
 
             // As Program.OtherInstanceBrowser sends the model of a second start.
             var model = "/model_" + Guid.NewGuid().ToString("N");
-            var copy = new NativeMethods.CopyDataStruct { dwData = 1, cbData = (model.Length + 1) * 2, lpData = Marshal.StringToHGlobalUni(model) };
+            var copy = new NativeMethods.CopyDataStruct { dwData = (IntPtr)1, cbData = (model.Length + 1) * 2, lpData = Marshal.StringToHGlobalUni(model) };
             var pointer = Marshal.AllocHGlobal(Marshal.SizeOf(copy));
             try
             {

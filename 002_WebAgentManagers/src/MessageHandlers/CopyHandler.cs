@@ -46,6 +46,13 @@ namespace WebAgent.Managers.MessageHandlers
                 throw new DirectoryNotFoundException("Source directory does not exist or could not be found: " + sourceDirName);
             }
 
+            // A copy inside its own source would be found again as a subfolder to copy, without end.
+            var sourcePrefix = sourceDir.FullName.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            if (Path.GetFullPath(destDirName).StartsWith(sourcePrefix, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new IOException("Cannot copy a directory into itself: " + destDirName);
+            }
+
             if (!Directory.Exists(destDirName))
             {
                 Directory.CreateDirectory(destDirName);

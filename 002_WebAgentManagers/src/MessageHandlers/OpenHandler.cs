@@ -87,7 +87,8 @@ namespace WebAgent.Managers.MessageHandlers
 
         private static readonly string[] ExecutableExtensions =
         {
-            ".com", ".exe", ".bat", ".cmd", ".vbs", ".vbe", ".js", ".jse", ".wsf", ".wsh", ".psc1", ".msc", ".pif", ".scr"
+            ".com", ".exe", ".bat", ".cmd", ".vbs", ".vbe", ".js", ".jse", ".wsf", ".wsh", ".psc1", ".msc", ".pif", ".scr",
+            ".hta", ".msi", ".msp", ".lnk", ".url", ".cpl", ".ps1", ".reg", ".scf", ".jar", ".inf", ".application", ".appref-ms"
         };
 
     }

@@ -82,7 +82,7 @@ namespace WebAgent.Managers.MessageHandlers
                                         var source2 = source + "|";
                                         var copyData = new NativeMethods.CopyDataStruct
                                         {
-                                            dwData = 1,
+                                            dwData = (IntPtr)1,
                                             cbData = (source2.Length + 1) * 2,
                                             lpData = Marshal.StringToHGlobalUni(source2)
                                         };
@@ -117,6 +117,7 @@ namespace WebAgent.Managers.MessageHandlers
                             };
 
                             response = await Task.Run(sendRequest, cancellationToken);
+                            semaphore.Dispose();
                         }
                         else
                         {

@@ -58,7 +58,10 @@ namespace WebAgent.Managers.MessageHandlers
                                 // to an icon. Files without one throw, which the catch blocks
                                 // below map to UnsupportedOperation.
                                 shellFile.Thumbnail.FormatOption = ShellThumbnailFormatOption.ThumbnailOnly;
-                                shellFile.Thumbnail.LargeBitmap.Save(thumbnailStream, ImageFormat.Png);
+                                using (var bitmap = shellFile.Thumbnail.LargeBitmap)
+                                {
+                                    bitmap.Save(thumbnailStream, ImageFormat.Png);
+                                }
                             }
 
                             thumbnailStream.Seek(0, SeekOrigin.Begin);

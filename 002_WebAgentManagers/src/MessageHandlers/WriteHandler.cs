@@ -79,8 +79,10 @@ namespace WebAgent.Managers.MessageHandlers
 
                             await tcs.Task;
                         }
-                        catch (OperationCanceledException)
+                        catch (Exception) when (tcs.Task.IsCanceled || tcs.Task.IsFaulted)
                         {
+                            // A cancel or a failed write is answered below, after the temporary
+                            // file is deleted.
                         }
                         finally
                         {

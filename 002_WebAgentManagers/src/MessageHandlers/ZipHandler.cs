@@ -48,6 +48,7 @@ namespace WebAgent.Managers.MessageHandlers
             }
             else
             {
+                var created = false;
                 try
                 {
                     await Task.Run(() =>
@@ -56,6 +57,7 @@ namespace WebAgent.Managers.MessageHandlers
                         // archive is never overwritten.
                         using (var zip = ZipFile.Open(destination, ZipArchiveMode.Create))
                         {
+                            created = true;
                             // A missing Files or Folders list is treated as empty, giving an
                             // archive with no entries.
                             foreach (var file in zipRequest.Data.Files ?? new List<SharedLocation>())
@@ -79,36 +81,42 @@ namespace WebAgent.Managers.MessageHandlers
                 {
                     Log.WarnFormat("Failed to create archive {0}", destination);
                     Log.Warn("ArgumentException", ex);
-                    // Any failure deletes the partial archive so no truncated zip is left behind.
-                    File.Delete(destination);
+                    // Any failure deletes the partial archive that this request created, so no
+                    // truncated zip is left behind.
+                    if (created)
+                        File.Delete(destination);
                     response = new ErrorResponse(request, Errors.InvalidSource);
                 }
                 catch (DirectoryNotFoundException ex)
                 {
                     Log.WarnFormat("Failed to create archive {0}", destination);
                     Log.Warn("DirectoryNotFoundException", ex);
-                    File.Delete(destination);
+                    if (created)
+                        File.Delete(destination);
                     response = new ErrorResponse(request, Errors.FileNotFound);
                 }
                 catch (UnauthorizedAccessException ex)
                 {
                     Log.WarnFormat("Failed to create archive {0}", destination);
                     Log.Warn("UnauthorizedAccessException", ex);
-                    File.Delete(destination);
+                    if (created)
+                        File.Delete(destination);
                     response = new ErrorResponse(request, Errors.AccessDenied);
                 }
                 catch (IOException ex)
                 {
                     Log.WarnFormat("Failed to create archive {0}", destination);
                     Log.Warn("IOException", ex);
-                    File.Delete(destination);
+                    if (created)
+                        File.Delete(destination);
                     response = new ErrorResponse(request, Errors.AccessDenied);
                 }
                 catch (Exception ex)
                 {
                     Log.WarnFormat("Failed to create archive {0}", destination);
                     Log.Warn("Exception", ex);
-                    File.Delete(destination);
+                    if (created)
+                        File.Delete(destination);
                     response = new ErrorResponse(request, Errors.UnexpectedError);
                 }
             }
