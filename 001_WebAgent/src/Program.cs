@@ -268,6 +268,7 @@ namespace WebAgent
                             Log.Warn("Update download failed");
                             MessageBox.Show(Properties.Resources.UpdateFailedPrompt, SystemTray.REACHit, MessageBoxButtons.OK);
                         }
+                        dialog.Dispose();
                     }
                 }
 

@@ -6,11 +6,15 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
+using Ninject;
+using WebAgent.Managers;
 using WebAgent.View;
 using Xunit;
 
@@ -111,6 +115,51 @@ namespace WebAgent.Tests
             AgentFixture.WaitUntil(() => box() != null, "the message shows");
             _agent.Ui(() => box().Close());
             AgentFixture.WaitUntil(() => box() == null, "the message closes");
+        }
+
+        [Fact]
+        public void ADownloadRefusedAgainAfterTheTokenRefreshEndsWithTheFailureMessage()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var address = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(address);
+            listener.Start();
+            var requests = 0;
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var context = listener.GetContext();
+                        Interlocked.Increment(ref requests);
+                        context.Response.StatusCode = 401;
+                        context.Response.Close();
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }) { IsBackground = true }.Start();
+            try
+            {
+                _agent.Ui(() =>
+                {
+                    var dialog = new FileDownloadDialog(_agent.Kernel.Get<IAuthenticationManager>());
+                    dialog.Show(_agent.Window);
+                    dialog.StartDownload(address + "file", Path.Combine(_agent.Root, "refused.txt"));
+                });
+                Assert.Equal(Properties.Resources.DownloadFailureMessage, Tray.Answer(_agent, "OK"));
+                AgentFixture.WaitUntil(() => _agent.OpenForms<FileDownloadDialog>().Length == 0, "the download window closes");
+                Assert.Equal(2, requests);
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
 
         [Fact]

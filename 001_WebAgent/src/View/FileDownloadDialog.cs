@@ -24,6 +24,7 @@ namespace WebAgent.View
         private readonly WebClient _client;
         private string _source;
         private string _destination;
+        private bool _refreshed;
 
         /// <summary>
         /// Constructor.
@@ -91,14 +92,14 @@ namespace WebAgent.View
             {
                 var webException = args.Error as WebException;
 
-                // Only an HTTP 401 leads to a retry. Other protocol errors, timeouts and name
-                // failures go straight to the failure message.
+                // Only a first HTTP 401 leads to a retry. Other protocol errors, timeouts, name
+                // failures and a 401 after the refresh go straight to the failure message.
                 if (webException != null
                     && webException.Status == WebExceptionStatus.ProtocolError
-                    && ((HttpWebResponse)webException.Response).StatusCode == HttpStatusCode.Unauthorized)
+                    && ((HttpWebResponse)webException.Response).StatusCode == HttpStatusCode.Unauthorized
+                    && !_refreshed)
                 {
-                    // A refresh that keeps yielding a token the server rejects would restart the
-                    // download again and again, because nothing counts the attempts.
+                    _refreshed = true;
                     await _authentication.RefreshTaskAsync();
                     // This returns before Close, so the dialog stays open for the new attempt.
                     // StartDownload reads the refreshed AccessToken when it sets the header.
@@ -158,6 +159,7 @@ namespace WebAgent.View
                     success = NativeMethods.User32.SetForegroundWindow(process.MainWindowHandle);
                     attempt++;
                 } while (!success && attempt < 4);
+                process.Dispose();
 
             }
             catch (Exception e)

@@ -104,7 +104,7 @@ namespace WebAgent.View
                 (evt).WaitOne();
                 Log.Info("Shutdown event signaled. Shutting down.");
                 evt.Close();
-                Exit(false);
+                this.UiThread(() => Exit(false));
             }
             catch (Exception ex)
             {
@@ -188,8 +188,8 @@ namespace WebAgent.View
         {
             if (m.Msg == NativeMethods.WM_QUERYENDSESSION)
             {
-                Log.DebugFormat("WM_QUERYENDSESSION received - l:0x{0:X}", m.LParam.ToInt32());
-                var flag = (NativeMethods.EndSessionFlags)(uint)(int)m.LParam;
+                Log.DebugFormat("WM_QUERYENDSESSION received - l:0x{0:X}", m.LParam.ToInt64());
+                var flag = (NativeMethods.EndSessionFlags)(uint)(long)m.LParam;
                 if ((flag & NativeMethods.EndSessionFlags.CloseApp) == NativeMethods.EndSessionFlags.CloseApp)
                 {
                     Log.Debug("Registering for restart due to upgrade");
@@ -199,7 +199,7 @@ namespace WebAgent.View
             }
             else if (m.Msg == NativeMethods.WM_ENDSESSION)
             {
-                Log.DebugFormat("WM_ENDSESSION received - w:{0} l:0x{1:X}", m.WParam.ToInt32(), m.LParam.ToInt32());
+                Log.DebugFormat("WM_ENDSESSION received - w:{0} l:0x{1:X}", m.WParam.ToInt32(), m.LParam.ToInt64());
                 if (m.WParam.ToInt32() != 0)
                 {
                     Exit(false);
@@ -443,6 +443,7 @@ namespace WebAgent.View
                             close = true;
                         }
                     }
+                    prompt.Dispose();
                 }
                 if (updateFile != null)
                 {

@@ -99,6 +99,7 @@ namespace WebAgent.View
                 var newWindow = new ExternalWindow(args.Url);
                 newWindow.ShowDialog(this);
                 args.Disp = newWindow.Browser.ActiveXInstance;
+                newWindow.Dispose();
             }
             args.Cancel = true;
         }
