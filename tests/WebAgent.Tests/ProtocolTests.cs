@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -53,8 +54,7 @@ namespace WebAgent.Tests
             {
                 settings.SharedFolders = newShares;
                 File.WriteAllText(Path.Combine(share.Path, "h.txt"), "four");
-                Assert.NotNull(_agent.Server.WaitForReceived(m => (string)m["type"] == "wa.item"
-                    && (string)m["data"]["location"]["share"] == share.Guid.ToString() && (string)m["data"]["location"]["location"] == "/h.txt", AgentFixture.Timeout));
+                Assert.NotNull(WaitForUpdate("wa.item", "/h.txt", "4", share.Guid));
             }
             finally
             {
@@ -87,11 +87,14 @@ namespace WebAgent.Tests
             Assert.Equal(oldToken, Token(Hellos()[hellos]));
         }
 
-        private JObject WaitForUpdate(string type, string location, string size)
+        /// <summary>
+        /// An update of a location in the test share, or in the given share.
+        /// </summary>
+        private JObject WaitForUpdate(string type, string location, string size, Guid? share = null)
         {
             return _agent.Server.WaitForReceived(
                 m => (string)m["type"] == type && (string)m["data"]["location"]["location"] == location
-                    && (string)m["data"]["location"]["share"] == _agent.Share.ToString()
+                    && (string)m["data"]["location"]["share"] == (share ?? _agent.Share).ToString()
                     && (size == null || (string)m["data"]["entry"]["size"] == size),
                 AgentFixture.Timeout);
         }
