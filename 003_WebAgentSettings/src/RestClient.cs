@@ -384,11 +384,10 @@ namespace WebAgent.Settings
                         }
                     }), request);
                 };
-                Action wrapperAction2 = wrapperAction;
                 // BeginInvoke queues the start of the request on the thread pool, so even the
                 // BeginGetResponse call does not block the caller. Delegate BeginInvoke is
                 // supported on .NET Framework but not on .NET Core.
-                wrapperAction2.BeginInvoke(new AsyncCallback((iar) =>
+                wrapperAction.BeginInvoke(new AsyncCallback((iar) =>
                 {
                     try
                     {
@@ -467,9 +466,7 @@ namespace WebAgent.Settings
 
                 try
                 {
-                    WebResponse wr = await request.GetResponseAsync();
-
-                    using (var response = wr)
+                    using (var response = await request.GetResponseAsync())
                     {
                         return ParseResponse(response);
                     }
@@ -583,9 +580,7 @@ namespace WebAgent.Settings
 
                 var request = RestClient.BuildPostRequest(uri, parameters, authHeader);
 
-                WebResponse wr = await request.GetResponseAsync();
-
-                using (var response = wr)
+                using (var response = await request.GetResponseAsync())
                 {
                     return RestClient.ParseResponse(response);
                 }

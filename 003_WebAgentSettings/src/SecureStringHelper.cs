@@ -23,8 +23,7 @@ namespace WebAgent.Settings
             // characters from the raw pointer.
             fixed (char* ptrChar = plainString)
             {
-                char* ptrChar2 = ptrChar;
-                secureString = new SecureString(ptrChar2, plainString.Length);
+                secureString = new SecureString(ptrChar, plainString.Length);
                 secureString.MakeReadOnly();
             }
             return secureString;

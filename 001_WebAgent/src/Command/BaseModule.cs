@@ -32,8 +32,7 @@ namespace WebAgent.Command
 //             request method with async response
             System.Func<Task<RestResponse>> requestMethod)
         {
-            RestResponse response;
-            response = await requestMethod();
+            var response = await requestMethod();
 //             check for unauthorised, refresh
 // authentication and send again
             if (response.StatusCode == HttpStatusCode.Unauthorized)

@@ -234,11 +234,10 @@ namespace WebAgent.Command
                                 var hex = Id.Substring(Id.LastIndexOf("/", StringComparison.InvariantCulture) + 1);
                                 // A null decode result falls back to the all-zero Guid text, which
                                 // makes the entry count as having no provider.
-                                var rest = StringUtilities.Base32Decode(hex) ?? Guid.Empty.ToString();
-                                var real = rest;
+                                var decoded = StringUtilities.Base32Decode(hex) ?? Guid.Empty.ToString();
                                 // Slashes are stripped from the decoded text before parsing it as
                                 // a Guid.
-                                _providerId = new Guid(real.Replace("/", ""));
+                                _providerId = new Guid(decoded.Replace("/", ""));
                             }
                             catch (Exception)
                             {

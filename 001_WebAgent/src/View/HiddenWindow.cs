@@ -101,7 +101,7 @@ namespace WebAgent.View
                     bool created;
                     evt = new EventWaitHandle(false, EventResetMode.ManualReset, "Global\\51AA6D02-E2B5-49FB-9799-1C79650EF098", out created, sec);
                 }
-                (evt).WaitOne();
+                evt.WaitOne();
                 Log.Info("Shutdown event signaled. Shutting down.");
                 evt.Close();
                 this.UiThread(() => Exit(false));

@@ -82,7 +82,7 @@ namespace WebAgent.View
             // 
             // _warningIcon
             // 
-            this._warningIcon.Image = ((global::System.Drawing.Image)(Properties.Resources.warning));
+            this._warningIcon.Image = Properties.Resources.warning;
             app.ApplyResources(this._warningIcon, "_warningIcon");
             this._warningIcon.Name = "_warningIcon";
             this._warningIcon.TabStop = false;
