@@ -241,7 +241,7 @@ namespace WebAgent
 
                         // For a required update there is no choice: the user is told and the
                         // download proceeds.
-                        MessageBox.Show(Properties.Resources.OptionalUpdatePrompt, SystemTray.REACHit, MessageBoxButtons.OK);
+                        MessageBox.Show(Properties.Resources.RequiredUpdatePrompt, SystemTray.REACHit, MessageBoxButtons.OK);
                         promptedForUpdate = true;
                         isRequired = true;
                     } 

@@ -272,17 +272,16 @@ namespace WebAgent.Managers
         {
           var fileInfo = new FileInfo(path);
           var directory = fileInfo.Directory;
-          var exclude = false;
+          var shown = false;
           do
           {
-            exclude = FileUtilities.ShouldShowDirectory(directory);
+            shown = FileUtilities.ShouldShowDirectory(directory);
             if (directory != null)
             {
               directory = _sharedFolders.ContainsPath(directory.FullName) ? null : directory.Parent;
             }
-          } while (exclude && (directory != null && directory.Parent != null)); // Don't go above the shared directory level
-          // Despite its name, exclude is true when every checked directory is shown.
-          return exclude;
+          } while (shown && (directory != null && directory.Parent != null)); // Don't go above the shared directory level
+          return shown;
         }
       }
       catch (Exception e)

@@ -99,7 +99,7 @@ namespace WebAgent.Tests
                         completed = args;
                     };
                     Assert.True(_agent.Server.Close(4605));
-                    Assert.Equal(Properties.Resources.OptionalUpdatePrompt, Tray.Answer(_agent, "OK"));
+                    Assert.Equal(Properties.Resources.RequiredUpdatePrompt, Tray.Answer(_agent, "OK"));
                     Assert.True(upgradeRequired);
 
                     Assert.Equal(Properties.Resources.UpdateFailedPrompt, Tray.Answer(_agent, "OK"));

@@ -72,14 +72,14 @@ namespace WebAgent.Command
             // server sent.
             if ((streamResponse != null) && (restResponse.StatusCode == System.Net.HttpStatusCode.OK))
             {
-                var tmp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"EvritraAssistant\cache");
+                var cacheFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"EvritraAssistant\cache");
                 // GetFullPath collapses ".." segments before the containment check, so "a\..\..\x"
                 // is tested at its real location.
-                var target = Path.GetFullPath(Path.Combine(tmp, filename));
+                var target = Path.GetFullPath(Path.Combine(cacheFolder, filename));
                 // Rejects a destination that resolves outside the cache folder, such as one
                 // containing ".." segments or an absolute path; Path.Combine discards the cache
                 // folder when the filename is rooted.
-                if (!IsInsideFolder(tmp, target))
+                if (!IsInsideFolder(cacheFolder, target))
                 {
                     Log.WarnFormat("Thumbnail destination outside cache folder: {0}", filename);
                     return new Response
@@ -90,7 +90,7 @@ namespace WebAgent.Command
 
                 // Created only after the path check, so a rejected request leaves no folder
                 // behind.
-                Directory.CreateDirectory(tmp);
+                Directory.CreateDirectory(cacheFolder);
 
                 var source = streamResponse.Stream;
                 // File.Create overwrites any existing file of the same name.

@@ -35,9 +35,9 @@ namespace WebAgent.Properties
             get { return (Bitmap)ResourceManager.GetObject("warning", Culture); }
         }
 
-        internal static string OptionalUpdatePrompt
+        internal static string RequiredUpdatePrompt
         {
-            get { return ResourceManager.GetString("OptionalUpdatePrompt", Culture); }
+            get { return ResourceManager.GetString("RequiredUpdatePrompt", Culture); }
         }
 
         internal static string UpdateFailedPrompt

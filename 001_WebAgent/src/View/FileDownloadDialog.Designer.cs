@@ -31,7 +31,7 @@ namespace WebAgent.View
         /// </summary>
         private void InitializeComponent()
         {
-            var app = new ComponentResourceManager(typeof(FileDownloadDialog));
+            var resources = new ComponentResourceManager(typeof(FileDownloadDialog));
             this.tableLayoutPanel1 = new TableLayoutPanel();
             this._title = new Label();
             this._cancel = new Button();
@@ -41,7 +41,7 @@ namespace WebAgent.View
             // 
             // tableLayoutPanel1
             // 
-            app.ApplyResources(this.tableLayoutPanel1, "tableLayoutPanel1");
+            resources.ApplyResources(this.tableLayoutPanel1, "tableLayoutPanel1");
             this.tableLayoutPanel1.Controls.Add(this._title, 0, 0);
             this.tableLayoutPanel1.Controls.Add(this._cancel, 1, 1);
             this.tableLayoutPanel1.Controls.Add(this._progress, 0, 1);
@@ -49,26 +49,26 @@ namespace WebAgent.View
             // 
             // _title
             // 
-            app.ApplyResources(this._title, "_title");
+            resources.ApplyResources(this._title, "_title");
             this.tableLayoutPanel1.SetColumnSpan(this._title, 2);
             this._title.Name = "_title";
             // 
             // _cancel
             // 
-            app.ApplyResources(this._cancel, "_cancel");
+            resources.ApplyResources(this._cancel, "_cancel");
             this._cancel.Name = "_cancel";
             this._cancel.UseVisualStyleBackColor = true;
             this._cancel.Click += new System.EventHandler(this._cancel_Click);
             // 
             // _progress
             // 
-            app.ApplyResources(this._progress, "_progress");
+            resources.ApplyResources(this._progress, "_progress");
             this._progress.Name = "_progress";
             this._progress.Style = ProgressBarStyle.Continuous;
             // 
             // $this
             // 
-            app.ApplyResources(this, "$this");
+            resources.ApplyResources(this, "$this");
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.Controls.Add(this.tableLayoutPanel1);
             this.FormBorderStyle = FormBorderStyle.FixedDialog;

@@ -414,7 +414,7 @@ namespace WebAgent.View
                 if (info.IsRequiredUpgradeFor(thisVersion))
                 {
                     Log.Debug("Required update");
-                    MessageBox.Show(Properties.Resources.OptionalUpdatePrompt, Resources.SystemTray.REACHit, MessageBoxButtons.OK);
+                    MessageBox.Show(Properties.Resources.RequiredUpdatePrompt, Resources.SystemTray.REACHit, MessageBoxButtons.OK);
                     doUpdate = true;
                 }
                 else if (_updater.ShouldPromptUpdate())

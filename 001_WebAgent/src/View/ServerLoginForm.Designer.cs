@@ -33,7 +33,7 @@ namespace WebAgent.View
         private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();
-            var app = new ComponentResourceManager(typeof(ServerLoginForm));
+            var resources = new ComponentResourceManager(typeof(ServerLoginForm));
             this._contextMenu = new ContextMenuStrip(this.components);
             this._cutMenuItem = new ToolStripMenuItem();
             this._copyMenuItem = new ToolStripMenuItem();
@@ -55,26 +55,26 @@ namespace WebAgent.View
             this._copyMenuItem,
             this._pasteMenuItem});
             this._contextMenu.Name = "_contextMenu";
-            app.ApplyResources(this._contextMenu, "_contextMenu");
+            resources.ApplyResources(this._contextMenu, "_contextMenu");
             // 
             // _cutMenuItem
             // 
             this._cutMenuItem.Name = "_cutMenuItem";
-            app.ApplyResources(this._cutMenuItem, "_cutMenuItem");
+            resources.ApplyResources(this._cutMenuItem, "_cutMenuItem");
             // 
             // _copyMenuItem
             // 
             this._copyMenuItem.Name = "_copyMenuItem";
-            app.ApplyResources(this._copyMenuItem, "_copyMenuItem");
+            resources.ApplyResources(this._copyMenuItem, "_copyMenuItem");
             // 
             // _pasteMenuItem
             // 
             this._pasteMenuItem.Name = "_pasteMenuItem";
-            app.ApplyResources(this._pasteMenuItem, "_pasteMenuItem");
+            resources.ApplyResources(this._pasteMenuItem, "_pasteMenuItem");
             // 
             // _errorLayout
             // 
-            app.ApplyResources(this._errorLayout, "_errorLayout");
+            resources.ApplyResources(this._errorLayout, "_errorLayout");
             this._errorLayout.Controls.Add(this._warningIcon, 1, 1);
             this._errorLayout.Controls.Add(this._message, 2, 1);
             this._errorLayout.Controls.Add(this._retry, 2, 2);
@@ -83,18 +83,18 @@ namespace WebAgent.View
             // _warningIcon
             // 
             this._warningIcon.Image = Properties.Resources.warning;
-            app.ApplyResources(this._warningIcon, "_warningIcon");
+            resources.ApplyResources(this._warningIcon, "_warningIcon");
             this._warningIcon.Name = "_warningIcon";
             this._warningIcon.TabStop = false;
             // 
             // _message
             // 
-            app.ApplyResources(this._message, "_message");
+            resources.ApplyResources(this._message, "_message");
             this._message.Name = "_message";
             // 
             // _retry
             // 
-            app.ApplyResources(this._retry, "_retry");
+            resources.ApplyResources(this._retry, "_retry");
             this._retry.Name = "_retry";
             this._retry.UseVisualStyleBackColor = true;
             // 
@@ -102,7 +102,7 @@ namespace WebAgent.View
             // 
             this._browser.AllowWebBrowserDrop = false;
             this._browser.ContextMenuStrip = this._contextMenu;
-            app.ApplyResources(this._browser, "_browser");
+            resources.ApplyResources(this._browser, "_browser");
             this._browser.IsWebBrowserContextMenuEnabled = false;
             this._browser.Name = "_browser";
             this._browser.ScriptErrorsSuppressed = true;
@@ -111,7 +111,7 @@ namespace WebAgent.View
             // 
             // $this
             // 
-            app.ApplyResources(this, "$this");
+            resources.ApplyResources(this, "$this");
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.Controls.Add(this._errorLayout);
             this.Controls.Add(this._browser);

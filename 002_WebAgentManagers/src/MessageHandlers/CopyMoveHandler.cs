@@ -126,13 +126,13 @@ namespace WebAgent.Managers.MessageHandlers
                 if (File.Exists(destination))
                 {
                     //used to enable detection of deletion operations
-                    FileInfo sourceInfo = new FileInfo(destination);
+                    FileInfo destinationInfo = new FileInfo(destination);
                     string tempFile;
                     do
                     {
                         // Same folder as the target so the final File.Move is a rename on one
                         // volume; GetTempPath is used only when there is no parent folder.
-                        tempFile = Path.Combine(sourceInfo.DirectoryName ?? Path.GetTempPath(), Path.GetRandomFileName());
+                        tempFile = Path.Combine(destinationInfo.DirectoryName ?? Path.GetTempPath(), Path.GetRandomFileName());
                     } while (File.Exists(tempFile));
 
                     // The action, delete and rename run on a pool thread; the missing-target

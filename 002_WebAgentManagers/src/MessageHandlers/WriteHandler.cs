@@ -25,10 +25,10 @@ namespace WebAgent.Managers.MessageHandlers
 
             var entryRequest = (EntryMessage) request;
 
-            var source = _resolver.ResolveSharedLocation(entryRequest.Data.Location);
+            var destination = _resolver.ResolveSharedLocation(entryRequest.Data.Location);
 
             Message response;
-            if (string.IsNullOrEmpty(source))
+            if (string.IsNullOrEmpty(destination))
             {
                 Log.Warn("Destination path did not resolve");
                 response = new ErrorResponse(request, Errors.InvalidDestination);
@@ -38,7 +38,7 @@ namespace WebAgent.Managers.MessageHandlers
                 {
                     var tcs = new TaskCompletionSource<Boolean>(cancellationToken);
 
-                    var fileInfo = new FileInfo(source);
+                    var fileInfo = new FileInfo(destination);
                     string tempFilePath;
                     do
                         tempFilePath = Path.Combine(fileInfo.DirectoryName ?? Path.GetTempPath(),
@@ -99,21 +99,21 @@ namespace WebAgent.Managers.MessageHandlers
                     }
                     else
                     {
-                        File.Delete(source);
-                        File.Move(tempFilePath, source);
+                        File.Delete(destination);
+                        File.Move(tempFilePath, destination);
 
                         response = new SuccessResponse(request);
                     }
                 }
                 catch (IOException e)
                 {
-                    Log.WarnFormat("General I/O exception downloading to {0}", source);
+                    Log.WarnFormat("General I/O exception downloading to {0}", destination);
                     Log.Warn("IOException", e);
                     response = new ErrorResponse(request, Errors.AccessDenied);
                 }
                 catch (System.Exception e)
                 {
-                    Log.WarnFormat("Failed to download to {0}", source);
+                    Log.WarnFormat("Failed to download to {0}", destination);
                     Log.Warn("Exception", e);
                     response = new ErrorResponse(request, Errors.UnexpectedError);
                 }
