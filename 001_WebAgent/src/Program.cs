@@ -341,18 +341,18 @@ namespace WebAgent
 
                 // The Id from the first response is appended directly after the base path, so it
                 // is expected to begin with its own slash.
-                Uri uri2 = addressProvider.GetServerUri(string.Format(@"/api/ws/2{0}", jsonParameters.Id));
-                RestResponse response2 = restClient.DeleteRequest(uri2, authenticationManager.AccessToken);
-                if (response2.StatusCode != System.Net.HttpStatusCode.OK)
+                Uri deviceUri = addressProvider.GetServerUri(string.Format(@"/api/ws/2{0}", jsonParameters.Id));
+                RestResponse deleteResponse = restClient.DeleteRequest(deviceUri, authenticationManager.AccessToken);
+                if (deleteResponse.StatusCode != System.Net.HttpStatusCode.OK)
                 {
-                    Log.WarnFormat(@"Error communicating with the server: {0}", response2.StatusCode);
+                    Log.WarnFormat(@"Error communicating with the server: {0}", deleteResponse.StatusCode);
                     return ReturnCommunicationError;
                 }
 
-                var jsonParameters2 = JsonConvert.DeserializeAnonymousType(response2.Data, jsonObject);
-                if (jsonParameters2.Code != 200)
+                var deleteParameters = JsonConvert.DeserializeAnonymousType(deleteResponse.Data, jsonObject);
+                if (deleteParameters.Code != 200)
                 {
-                    Log.WarnFormat(@"Deserialize failed: {0}", response2.Data);
+                    Log.WarnFormat(@"Deserialize failed: {0}", deleteResponse.Data);
                     return ReturnCommunicationError;
                 }
 

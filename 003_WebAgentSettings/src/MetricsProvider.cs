@@ -67,10 +67,10 @@ namespace WebAgent.Settings
                 // The SDK method takes a typed eVarElement array, so a plain object array would
                 // not match the LogEvent signature.
                 var eVars = Array.CreateInstance(_eVarType, 2);
-                var eVar = Activator.CreateInstance(_eVarType, AppState, "Open"); //Open the application
-                eVars.SetValue(eVar, 0);
-                var eVar2 = Activator.CreateInstance(_eVarType, LoginState, loggedIn ? "Logged-in" : "Logged-out");
-                eVars.SetValue(eVar2, 1);
+                var appStateVar = Activator.CreateInstance(_eVarType, AppState, "Open"); //Open the application
+                eVars.SetValue(appStateVar, 0);
+                var loginStateVar = Activator.CreateInstance(_eVarType, LoginState, loggedIn ? "Logged-in" : "Logged-out");
+                eVars.SetValue(loginStateVar, 1);
 
                 // Reporting errors are logged and swallowed so metrics can never disrupt the
                 // caller.

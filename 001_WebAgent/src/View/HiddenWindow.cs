@@ -273,12 +273,12 @@ namespace WebAgent.View
 
                         destination = dialog.FileName;
                     }
-                    var dialog2 = new FileDownloadDialog(_authenticationManager)
+                    var downloadDialog = new FileDownloadDialog(_authenticationManager)
                     {
                         LaunchAfter = launchAfter,
                     };
-                    dialog2.Show(this);
-                    dialog2.StartDownload(requestUri.ToString(), destination);
+                    downloadDialog.Show(this);
+                    downloadDialog.StartDownload(requestUri.ToString(), destination);
                 });
         }
 

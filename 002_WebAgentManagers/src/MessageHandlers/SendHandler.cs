@@ -79,12 +79,12 @@ namespace WebAgent.Managers.MessageHandlers
                                     try
                                     {
                                         // The path is sent with a trailing "|" appended.
-                                        var source2 = source + "|";
+                                        var payload = source + "|";
                                         var copyData = new NativeMethods.CopyDataStruct
                                         {
                                             dwData = (IntPtr)1,
-                                            cbData = (source2.Length + 1) * 2,
-                                            lpData = Marshal.StringToHGlobalUni(source2)
+                                            cbData = (payload.Length + 1) * 2,
+                                            lpData = Marshal.StringToHGlobalUni(payload)
                                         };
                                         var ptrCD = Marshal.AllocHGlobal(Marshal.SizeOf(copyData));
                                         Marshal.StructureToPtr(copyData, ptrCD, true);
