@@ -188,7 +188,7 @@ namespace WebAgent.Tests
 
         private static string CacheFolder()
         {
-            var folder = Regex.Match(AgentFixture.Source("001_WebAgent/src/Command/ThumbnailModule.cs"), "@\"([^\"]*cache)\"").Groups[1].Value;
+            var folder = Regex.Match(AgentFixture.Source("WebAgent/Command/ThumbnailModule.cs"), "@\"([^\"]*cache)\"").Groups[1].Value;
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), folder);
         }
 
@@ -202,7 +202,7 @@ namespace WebAgent.Tests
         /// </summary>
         private Uri Address(string route)
         {
-            var key = Regex.Match(AgentFixture.Source("001_WebAgent/src/Command/RestCommandHandler.cs"), "CreateSubKey\\(\"([^\"]+)\"\\)").Groups[1].Value;
+            var key = Regex.Match(AgentFixture.Source("WebAgent/Command/RestCommandHandler.cs"), "CreateSubKey\\(\"([^\"]+)\"\\)").Groups[1].Value;
             using (var registry = Registry.CurrentUser.OpenSubKey(Regex.Unescape(key)))
             {
                 return new Uri("http://localhost:" + registry.GetValue("CommandPort") + "/agent/" + route.Replace("{token}", _agent.Token));

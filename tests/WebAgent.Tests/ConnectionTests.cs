@@ -35,7 +35,7 @@ namespace WebAgent.Tests
             var data = Path.Combine(_agent.Root, "settings-data");
             var folder = Directory.CreateDirectory(Path.Combine(data, "WebAgent", "WebAgent")).FullName;
             File.WriteAllText(Path.Combine(folder, "settings.json"), "{\"SharedFolders\":[]}");
-            var keyName = Regex.Match(AgentFixture.Source("003_WebAgentSettings/src/JsonSettingsProvider.cs"), "SettingsRegistryKey = @\"([^\"]*)\"").Groups[1].Value;
+            var keyName = Regex.Match(AgentFixture.Source("WebAgent.Settings/JsonSettingsProvider.cs"), "SettingsRegistryKey = @\"([^\"]*)\"").Groups[1].Value;
             var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             // Mono's registry keys share one handle per key, which the settings' own key closes:
             // each use here opens its own.

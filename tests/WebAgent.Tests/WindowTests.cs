@@ -147,7 +147,7 @@ namespace WebAgent.Tests
             _options.InstallerPath = installer;
 
             // The entry's name is the one VersionInformation matches, read from its source.
-            var source = AgentFixture.Source("003_WebAgentSettings/src/VersionInformation.cs");
+            var source = AgentFixture.Source("WebAgent.Settings/VersionInformation.cs");
             using (var key = Registry.LocalMachine.CreateSubKey(Uninstall))
             {
                 key.SetValue("DisplayName", Regex.Match(source, "displayName\\.Equals\\(\"([^\"]+)\"").Groups[1].Value);
